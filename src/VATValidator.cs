@@ -128,8 +128,7 @@ namespace NorneDor
 
 		public static string[] GetLanguages()
 		{
-			// This list does not contain "hr", even though both GetLanguage overloads accept it.
-			return new string[]{ "bg", "cs", "da", "de", "el", "en", "es", "et", "fi", "fr", "hu", "it", "lt", "lv", "mt", "nl", "pl", "pt", "ro", "sk", "sl", "sv" };
+			return new string[]{ "bg", "cs", "da", "de", "el", "en", "es", "et", "fi", "fr", "hr", "hu", "it", "lt", "lv", "mt", "nl", "pl", "pt", "ro", "sk", "sl", "sv" };
 		}
 
 		public static string GetMemberState( MemberState state )
@@ -211,8 +210,7 @@ namespace NorneDor
 		public static string[] GetMemberStates()
 		{
 			// The order here is alphabetical by code and differs from the MemberState enum order.
-			// "HR" is missing from this list, although both GetMemberState overloads map it.
-			return new string[]{ "AT", "BE", "BG", "CY", "CZ", "DE", "DK", "EE", "EL", "ES", "FI", "FR", "GB", "HU", "IE", "IT", "LT", "LU", "LV", "MT", "NL", "PL", "PT", "RO", "SE", "SI", "SK" };
+			return new string[]{ "AT", "BE", "BG", "CY", "CZ", "DE", "DK", "EE", "EL", "ES", "FI", "FR", "GB", "HR", "HU", "IE", "IT", "LT", "LU", "LV", "MT", "NL", "PL", "PT", "RO", "SE", "SI", "SK" };
 		}
 
 		/// <summary>

@@ -35,13 +35,13 @@ namespace NorneDor.Tests
 		}
 
 		[Fact]
-		public void CodeListsMapToDistinctValues()
+		public void CodeListsHoldEachValueOnce()
 		{
 			List<VATValidator.Language> lstLanguages = VATValidator.GetLanguages().Select( VATValidator.GetLanguage ).ToList() ;
 			List<VATValidator.MemberState> lstStates = VATValidator.GetMemberStates().Select( VATValidator.GetMemberState ).ToList() ;
 
-			Assert.Equal( lstLanguages.Count, lstLanguages.Distinct().Count() ) ;
-			Assert.Equal( lstStates.Count, lstStates.Distinct().Count() ) ;
+			Assert.Equal( Enum.GetValues<VATValidator.Language>().OrderBy( e => e ), lstLanguages.OrderBy( e => e ) ) ;
+			Assert.Equal( Enum.GetValues<VATValidator.MemberState>().OrderBy( e => e ), lstStates.OrderBy( e => e ) ) ;
 		}
 
 		[Fact]
