@@ -478,7 +478,7 @@ namespace NorneDor
 				/******************************************************************************************/
 				/* Setup HTTP connection and streams for 1) sending request and 2) receiving response.    */
 				/******************************************************************************************/
-				WebRequest doRequest = WebRequest.Create( String.Format( "https://ec.europa.eu/taxation_customs/vies/viesquer.do?locale={0}", GetLanguage( eLanguage ) ) ) ;
+				WebRequest doRequest = WebRequest.Create( String.Format( "{0}/taxation_customs/vies/viesquer.do?locale={1}", Environment.GetEnvironmentVariable( "VATValidatorServiceUrl" ) ?? "https://ec.europa.eu", GetLanguage( eLanguage ) ) ) ;
 				
 				doRequest.Method = "POST" ;
 				doRequest.ContentType = "application/x-www-form-urlencoded" ;
