@@ -613,9 +613,9 @@ namespace NorneDor
 						// Line breaks are turned into '\n' before the tags are stripped, so
 						// multi-line values such as addresses keep their line structure. Blank
 						// lines are then dropped and each remaining line is trimmed.
-						foreach( string strTag in ( RemoveHtmlTags( arColumns[ 1 ].Replace( "<br />", "\n" ).Replace( "<br>", "\n" ).Trim() ) ).Split( '\n' ) )
+						foreach( string strLine in ( RemoveHtmlTags( arColumns[ 1 ].Replace( "<br />", "\n" ).Replace( "<br>", "\n" ).Trim() ) ).Split( '\n' ) )
 						{
-							string strItem = strTag.Trim();
+							string strItem = strLine.Trim();
 
 							// The separator goes only between items, so the value never starts or
 							// ends with '\n'. If every line is empty the stored value is "".
