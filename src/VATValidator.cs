@@ -565,7 +565,7 @@ namespace NorneDor
 
 					// The 5 added to iEnd is the length of "</tr>", so the closing tag stays with
 					// its row and the rest of the body begins right after it.
-					arRows.Add( ( strBody.Substring( 0, iEnd + 5 ).Trim() ) ) ;
+					arRows.Add( strBody.Substring( 0, iEnd + 5 ).Trim() ) ;
 					
 					strBody = strBody.Substring( iEnd + 5 ).Trim() ;
 
@@ -579,7 +579,7 @@ namespace NorneDor
 
 				foreach( string strRow in arRows )
 				{
-					List<string> arColumns = ExtractRowData( ( strRow.Replace( "<tr>", "" ).Replace( "</tr>", "" ) ).Trim() );
+					List<string> arColumns = ExtractRowData( strRow.Replace( "<tr>", "" ).Replace( "</tr>", "" ).Trim() );
 
 					if ( 1 == arColumns.Count )
 					{
@@ -588,8 +588,8 @@ namespace NorneDor
 						// as set by that one row.
 						if ( !bValid && !bInvalid && !dictResults.ContainsKey( DataItem.Status ) )
 						{
-							bValid   = ( -1 != ( arColumns[ 0 ] ).IndexOf( "class=\"validStyle\""  , StringComparison.OrdinalIgnoreCase ) ) ;
-							bInvalid = ( -1 != ( arColumns[ 0 ] ).IndexOf( "class=\"invalidStyle\"", StringComparison.OrdinalIgnoreCase ) ) ;
+							bValid   = ( -1 != arColumns[ 0 ].IndexOf( "class=\"validStyle\""  , StringComparison.OrdinalIgnoreCase ) ) ;
+							bInvalid = ( -1 != arColumns[ 0 ].IndexOf( "class=\"invalidStyle\"", StringComparison.OrdinalIgnoreCase ) ) ;
 
 							if ( bValid || bInvalid )
 							{
@@ -613,7 +613,7 @@ namespace NorneDor
 						// Line breaks are turned into '\n' before the tags are stripped, so
 						// multi-line values such as addresses keep their line structure. Blank
 						// lines are then dropped and each remaining line is trimmed.
-						foreach( string strLine in ( RemoveHtmlTags( arColumns[ 1 ].Replace( "<br />", "\n" ).Replace( "<br>", "\n" ).Trim() ) ).Split( '\n' ) )
+						foreach( string strLine in RemoveHtmlTags( arColumns[ 1 ].Replace( "<br />", "\n" ).Replace( "<br>", "\n" ).Trim() ).Split( '\n' ) )
 						{
 							string strItem = strLine.Trim();
 
